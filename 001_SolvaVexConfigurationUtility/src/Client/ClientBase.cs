@@ -194,6 +194,24 @@ namespace SolvaVex.Configuration.Utility.Client
         }
 
         /// <summary>
+        /// What the plain keys of the runtime hold.
+        /// </summary>
+        public ProfilerConfiguration GetProfilerConfiguration(ProfilerType profilerType)
+        {
+            ProfilerKeys keys = profilerType.GetKeys(null);
+            return new ProfilerConfiguration(profilerType)
+            {
+                EnableProfiling = GetVariable(keys.EnableProfiling),
+                ProfilerId = GetVariable(keys.ProfilerId),
+                ProfilerPath = GetVariable(keys.ProfilerPath),
+                ProfilerPath32 = GetVariable(keys.ProfilerPath32),
+                ProfilerPath64 = GetVariable(keys.ProfilerPath64)
+            };
+        }
+
+        public string GetProfilersList(ProfilerType profilerType) => GetVariable(profilerType.GetProfilersListKey());
+
+        /// <summary>
         /// True only when a configured entry has the same type and ID and both DLL paths match. All
         /// comparisons ignore case, and a null ProfilerPath32 on a candidate throws.
         /// </summary>

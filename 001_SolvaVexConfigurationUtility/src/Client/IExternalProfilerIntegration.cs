@@ -5,6 +5,8 @@ namespace SolvaVex.Configuration.Utility.Client
     /// <summary>
     /// Type which provides explicit support for change the behavior of the muxer to deal with external profilers (like dynatrace or app insights).
     /// We have to define hooks for the commands so the external profilers work well with the  SolvaVex.
+    /// Hooks for a monitoring profiler that gets chained alongside this agent; setup receives
+    /// app/token pairs, removal receives only names.
     /// </summary>
     public interface IExternalProfilerIntegration
     {
@@ -36,7 +38,8 @@ namespace SolvaVex.Configuration.Utility.Client
         bool SupportsProfiler(string name);
 
         /// <summary>
-        /// DT does it on its own.
+        /// When true, the other profiler's environment variables are put back when this agent is
+        /// removed. DT does it on its own.
         /// </summary>
         bool ShouldRestoreEnvironmentVariablesOnUninstall { get; }
     }

@@ -155,6 +155,8 @@ namespace SolvaVex.Configuration.Utility.Manager
             {
                 ContractResolver = new CamelCasePropertyNamesContractResolver()
             });
+            // Creates the folder first, since writing into a missing directory throws.
+            Directory.CreateDirectory(Path.GetDirectoryName(_options.Path));
             // Overwrites the whole file with no temp file, so a failed write can leave it partial.
             File.WriteAllText(_options.Path, json);
         }
@@ -163,8 +165,6 @@ namespace SolvaVex.Configuration.Utility.Manager
         {
             if (!File.Exists(_options.Path))
             {
-                // Creates the folder first, since writing into a missing directory throws.
-                Directory.CreateDirectory(Path.GetDirectoryName(_options.Path));
                 var appSettings = new ApplicationFilteringSettings
                 {
                     ApplicationConfiguration = new List<ApplicationConfiguration>()
