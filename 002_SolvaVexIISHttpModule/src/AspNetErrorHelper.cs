@@ -50,7 +50,7 @@ namespace SolvaVex.IIS.HttpModule
                     if (!string.Equals(context.Request.ContentType,
                         "application/octet-stream",
                         StringComparison.InvariantCultureIgnoreCase) &&
-                        context.Request.ReadEntityBodyMode !=
+                        GetReadEntityBodyMode(context.Request) !=
                         ReadEntityBodyMode.Bufferless)
                     {
                         body = GetBodyFromStream(context.Request.InputStream);
@@ -125,7 +125,7 @@ namespace SolvaVex.IIS.HttpModule
                             httpContext.Request.ContentType,
                             "application/octet-stream",
                             StringComparison.InvariantCultureIgnoreCase) &&
-                        httpContext.Request.ReadEntityBodyMode !=
+                        GetReadEntityBodyMode(httpContext.Request) !=
                         ReadEntityBodyMode.Bufferless)
                     {
                         body = GetBodyFromStream(httpContext.Request.InputStream);
@@ -135,6 +135,13 @@ namespace SolvaVex.IIS.HttpModule
 
             CallBridge("PrepareTimeline", segment, path, headers, clientIp, url, method, body);
         }
+
+        /// <summary>
+        /// Mono's ASP.NET has no HttpRequest.ReadEntityBodyMode (a method that names it fails to compile there); its
+        /// request body is always buffered.
+        /// </summary>
+        private static ReadEntityBodyMode GetReadEntityBodyMode(HttpRequest request) =>
+            (ReadEntityBodyMode?)typeof(HttpRequest).GetProperty("ReadEntityBodyMode")?.GetValue(request) ?? ReadEntityBodyMode.Classic;
 
         private static string GetBodyFromStream(Stream stream)
         {

@@ -1,0 +1,1 @@
+<%@ Application Inherits="SolvaVex.Example.Global" Language="C#" %>
