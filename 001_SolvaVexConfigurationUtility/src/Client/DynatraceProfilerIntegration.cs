@@ -22,7 +22,7 @@ namespace SolvaVex.Configuration.Utility.Client
             { "tenant", "DT_TENANT" },
             { "tenantToken", "DT_TENANTTOKEN" },
             { "serverAddress", "DT_CONNECTION_POINT" },
-            { "location ", "DT_LOCATION" },
+            { "location", "DT_LOCATION" },
         };
         
         public DynatraceProfilerIntegration(ILogger logger)
