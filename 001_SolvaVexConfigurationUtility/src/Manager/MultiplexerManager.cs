@@ -76,6 +76,8 @@ namespace SolvaVex.Configuration.Utility.Manager
             var dic = File.Exists(path) ?
                 JsonConvert.DeserializeObject<Dictionary<string, ProfilerConfiguration>>(File.ReadAllText(path)) :
                 new Dictionary<string, ProfilerConfiguration>();
+            // Creates the folder first, since writing into a missing directory throws.
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             if (dic.ContainsKey(key))
                 dic[key] = configuration;
             else

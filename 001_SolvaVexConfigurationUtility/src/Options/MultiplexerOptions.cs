@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using SolvaVex.Configuration.Utility.Configuration;
 
 namespace SolvaVex.Configuration.Utility.Options
@@ -17,14 +16,9 @@ namespace SolvaVex.Configuration.Utility.Options
         public string CoreClrConfigurationPath { get; set; }
 
         /// <summary>
-        /// The file that keeps the saved settings of the external profiler for that runtime; its
-        /// folder is made when missing.
+        /// The file that keeps the saved settings of the external profiler for that runtime.
         /// </summary>
-        public string GetPath(ProfilerType profilerType)
-        {
-            var path = profilerType == ProfilerType.Cor ? CorConfigurationPath : CoreClrConfigurationPath;
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            return path;
-        }
+        public string GetPath(ProfilerType profilerType) =>
+            profilerType == ProfilerType.Cor ? CorConfigurationPath : CoreClrConfigurationPath;
     }
 }
