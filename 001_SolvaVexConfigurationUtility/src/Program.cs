@@ -55,7 +55,16 @@ namespace SolvaVex.Configuration.Utility
                     errors => 1);
         }
 
-        private static bool IsIISInstalled => RegistryHelper.GetRegistryKey(RegistryPaths.IIS) != null;
+        private static bool IsIISInstalled
+        {
+            get
+            {
+                using (var key = RegistryHelper.GetRegistryKey(RegistryPaths.IIS))
+                {
+                    return key != null;
+                }
+            }
+        }
 
         private EnvironmentVariablesClient CreateEnvironmentVariablesClient() =>
             new EnvironmentVariablesClient(_logger, Microsoft.Extensions.Options.Options.Create(_profilerOptions), _muxManager);
