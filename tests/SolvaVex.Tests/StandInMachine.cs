@@ -71,7 +71,7 @@ namespace SolvaVex.Tests
             Registry.LocalMachine.CreateSubKey(RegistryPaths.DYNATRACE_PROFILER_32).SetValue("", @"C:\dynatrace\lib\oneagentloader.dll");
             var config = Path.Combine(Root, "ProgramData", "dynatrace", "oneagent", "agent", "config");
             Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "ruxitagentproc.conf"), "tenant abc\nserverAddress https://dynatrace.example\n");
+            File.WriteAllText(Path.Combine(config, "ruxitagentproc.conf"), "tenant abc\ntenantToken secret-tenant-token\nserverAddress https://dynatrace.example\n");
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -89,7 +90,20 @@ namespace SolvaVex.Tests
         public void DynatraceIsSetUpAndRemoved()
         {
             StandInMachine.InstallDynatrace();
-            Run("enable", "-t", "T1", "--app-list", "a.exe;b.dll");
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Run("enable", "-t", "T1", "--app-list", "a.exe;b.dll");
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Contains("DT_TENANTTOKEN", output.ToString());
+            Assert.DoesNotContain("secret-tenant-token", output.ToString());
 
             var blacklist = Registry.LocalMachine.OpenSubKey(RegistryPaths.DYNATRACE_BLACKLIST);
             Assert.Equal("BLACKLISTED", blacklist.GetValue("a.exe"));

@@ -99,7 +99,7 @@ namespace SolvaVex.Configuration.Utility.Client
         {
             foreach (var kvp in GetDynaTraceEnvironmentVariables())
             {
-                _logger.Information($"Setting up dynatrace-specific env var: {kvp.Key} to {kvp.Value}");
+                _logger.Information($"Setting up dynatrace-specific env var: {kvp.Key}");
                 // see https://www.dynatrace.com/support/help/shortlink/dotnet-on-premises#install-oneagent
                 Environment.SetEnvironmentVariable(kvp.Key, kvp.Value, EnvironmentVariableTarget.Machine);
             }

@@ -111,8 +111,8 @@ namespace SolvaVex.Configuration.Utility.Manager
 
         private CrashDumpDetails GetDetailsForApplication(string appName)
         {
-            var registryKey = GetRegistryKeyForApplication(appName, false);
-            return registryKey != null ? CrashDumpDetails.FromRegistryKey(registryKey) : null;
+            using (var registryKey = GetRegistryKeyForApplication(appName, false))
+                return registryKey != null ? CrashDumpDetails.FromRegistryKey(registryKey) : null;
         }
 
         private void DeleteDetailsForApplication(string appName)
@@ -124,8 +124,8 @@ namespace SolvaVex.Configuration.Utility.Manager
 
         private void SetDetailsForApplication(string appName, CrashDumpDetails details)
         {
-            var registryKey = GetRegistryKeyForApplication(appName, true);
-            details.WriteToRegistryKey(registryKey);
+            using (var registryKey = GetRegistryKeyForApplication(appName, true))
+                details.WriteToRegistryKey(registryKey);
         }
 
         public void Enable(string appName)

@@ -72,12 +72,11 @@ namespace SolvaVex.Configuration.Utility.Manager
             {
                 var dic = new StringDictionary();
 
-                // The prefix match ignores case, but the two exclusions compare exactly, so
-                // differently cased token keys still pass through.
+                // The prefix match and the two exclusions ignore case, as Windows's variable names do.
                 foreach (var key in EnvironemntVariables.Keys.Cast<string>()
                                             .Where(key => key.ToLower().Contains("solvavex_"))
-                                            .Where(key => key != "SolvaVex_Agent_Token")
-                                            .Where(key => key != "SolvaVex_Agent_ServerAddress"))
+                                            .Where(key => !string.Equals(key, "SolvaVex_Agent_Token", StringComparison.OrdinalIgnoreCase))
+                                            .Where(key => !string.Equals(key, "SolvaVex_Agent_ServerAddress", StringComparison.OrdinalIgnoreCase)))
                 {
                     var value = Environment.GetEnvironmentVariable(key, EnvironmentVariableTarget.Machine);
                     if (!string.IsNullOrEmpty(value))
@@ -175,11 +174,10 @@ namespace SolvaVex.Configuration.Utility.Manager
         {
             foreach (var profiler in _configurations)
             {
-                // Paths compare exactly and case-sensitively, so a path that differs only in case
-                // does not match.
-                if (profiler.ProfilerPath == module.FileName ||
-                    profiler.ProfilerPath32 == module.FileName ||
-                    profiler.ProfilerPath64 == module.FileName)
+                // Paths compare without regard to case, as Windows's paths do.
+                if (string.Equals(profiler.ProfilerPath, module.FileName, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(profiler.ProfilerPath32, module.FileName, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(profiler.ProfilerPath64, module.FileName, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
