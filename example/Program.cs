@@ -125,5 +125,15 @@ namespace SolvaVex.Example
         /// </summary>
         public ActionResult Fail(int? status) =>
             throw (status == null ? new InvalidOperationException("The action failed") : new HttpException(status.Value, "The action failed"));
+
+        /// <summary>
+        /// Answers 404 with a result, without throwing.
+        /// </summary>
+        public ActionResult Missing() => HttpNotFound();
+
+        /// <summary>
+        /// Reads the request body itself, as an API's action does, and fails with what it read.
+        /// </summary>
+        public ActionResult Echo() => throw new InvalidOperationException("Read " + new StreamReader(Request.InputStream).ReadToEnd());
     }
 }

@@ -148,9 +148,12 @@ namespace SolvaVex.IIS.HttpModule
             try
             {
                 // Rewinds so the body is read from the start even if the application already
-                // consumed it; the reader is not disposed, leaving the request stream open.
+                // consumed it, then puts the position back for the application; the reader is not
+                // disposed, leaving the request stream open.
+                var position = stream.Position;
                 stream.Position = 0;
                 var body = new StreamReader(stream).ReadToEnd();
+                stream.Position = position;
                 // Bodies over 5000 characters are replaced by a marker, so a 6000-character body
                 // is reported as "Too large body".
                 return body.Length > 5000 ? "Too large body" : body;

@@ -53,9 +53,10 @@ namespace SolvaVex.IIS.HttpModule.Mvc
             _setShadowStackAction.Invoke(shadowStack);
 
             var segment = filterContext.HttpContext.Items[GetSegmentKey(filterContext.ActionDescriptor)];
-            // With no exception, the response's own status is reported. An HttpException reports
-            // its HTTP code, and any other exception counts as 500.
-            var statusCode = filterContext.Exception == null ? filterContext.HttpContext.Response.StatusCode : (filterContext.Exception as HttpException)?.GetHttpCode() ?? 500;
+            // With no exception, a status-code result reports its code (it is not yet executed, so
+            // the response doesn't hold it), and any other result the response's own status. An
+            // HttpException reports its HTTP code, and any other exception counts as 500.
+            var statusCode = filterContext.Exception == null ? (filterContext.Result as HttpStatusCodeResult)?.StatusCode ?? filterContext.HttpContext.Response.StatusCode : (filterContext.Exception as HttpException)?.GetHttpCode() ?? 500;
             _finishEntrySegmentAction.Invoke(segment, statusCode);
         }
 

@@ -19,13 +19,13 @@ namespace SolvaVex.IIS.HttpModule.Mvc
             var globalFilters = GlobalFilters.Filters;
             var filtersCopy = globalFilters.ToArray();
             // Existing filters are removed and added back after ours so ours runs first. Ours gets
-            // order -1; the others get 1, 2, ... by their former position.
+            // order -1; the others keep their own order.
             globalFilters.Clear();
 
             GlobalFilters.Filters.Add(new MvcExceptionFilter(errorOccuredFunc, getShadowStackFunc, setShadowStackAction, createEntrySegmentFunc, finishEntrySegmentAction), -1);
             
             for (int i = 0; i < filtersCopy.Length; i++)
-                globalFilters.Add(filtersCopy[i].Instance, i + 1);
+                globalFilters.Add(filtersCopy[i].Instance, filtersCopy[i].Order);
         }
     }
 }

@@ -67,7 +67,7 @@ namespace SolvaVex.Tests
         }
 
         [Fact]
-        public void StatusCodeComesFromTheHttpExceptionAndOnlyFailuresAreTraced()
+        public void StatusCodeComesFromTheHttpExceptionOrTheResultAndOnlyFailuresAreTraced()
         {
             var redirect = Calls(host => Assert.Equal(302, host.Send("GET", "Home/Fail", "status=302")));
             Assert.DoesNotContain(redirect, call => call.StartsWith("Trace("));
@@ -76,6 +76,9 @@ namespace SolvaVex.Tests
             var notFound = Calls(host => host.Send("GET", "Home/Fail", "status=404"));
             Assert.Contains(notFound, call => call.StartsWith("Trace(/Home/Fail |") && call.EndsWith("| GET | 404 | null)"));
             Assert.Contains(notFound, call => call.StartsWith("FinishEntrySegment(") && call.EndsWith("| 404)"));
+
+            var notFoundResult = Calls(host => Assert.Equal(404, host.Send("GET", "Home/Missing")));
+            Assert.Contains(notFoundResult, call => call.StartsWith("FinishEntrySegment(") && call.EndsWith("| 404)"));
         }
 
         [Fact]
@@ -89,6 +92,9 @@ namespace SolvaVex.Tests
             Assert.Equal("null", TracedBody("POST", "binary", "application/octet-stream"));
             Assert.Equal(new string('x', 5000), TracedBody("POST", new string('x', 5000)));
             Assert.Equal("Too large body", TracedBody("POST", new string('x', 5001)));
+            // The action still reads the whole body after the filter's timeline took it.
+            Assert.Contains("ErrorOccuredAsync(InvalidOperationException: Read put body | 500)",
+                Calls(host => host.Send("PUT", "Home/Echo", body: "put body", contentType: "text/plain")));
         }
 
         private class OtherFilter : IActionFilter
@@ -119,8 +125,8 @@ namespace SolvaVex.Tests
             var filters = GlobalFilters.Filters.ToArray();
             Assert.Equal(3, filters.Length);
             Assert.Equal(("MvcExceptionFilter", -1), (filters[0].Instance.GetType().Name, filters[0].Order));
-            Assert.Equal((first, 1), (filters[1].Instance, filters[1].Order));
-            Assert.Equal((second, 2), (filters[2].Instance, filters[2].Order));
+            Assert.Equal((first, -1), (filters[1].Instance, filters[1].Order));
+            Assert.Equal((second, 7), (filters[2].Instance, filters[2].Order));
         }
     }
 }
