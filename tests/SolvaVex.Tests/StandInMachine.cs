@@ -23,6 +23,25 @@ namespace SolvaVex.Tests
 
         public static string Root { get; private set; }
 
+        /// <summary>
+        /// Runs the utility through its own start, checks that it succeeded and returns what it printed.
+        /// </summary>
+        public static string RunUtility(params string[] args)
+        {
+            var output = new StringWriter();
+            var standardOutput = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal(0, Program.Main(args));
+            }
+            finally
+            {
+                Console.SetOut(standardOutput);
+            }
+            return output.ToString();
+        }
+
         public static void Reset(bool withIIS = true)
         {
             Root = Path.Combine(Path.GetTempPath(), "solvavex-tests-" + Guid.NewGuid());

@@ -19,21 +19,7 @@ namespace SolvaVex.Tests
     {
         public StatusTests() => StandInMachine.Reset();
 
-        private static string Status()
-        {
-            var output = new StringWriter();
-            var standardOutput = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                Assert.Equal(0, Program.Main(new[] { "status" }));
-            }
-            finally
-            {
-                Console.SetOut(standardOutput);
-            }
-            return output.ToString();
-        }
+        private static string Status() => StandInMachine.RunUtility("status");
 
         /// <summary>
         /// Starts a copy of sleep under the given name, with a library copied to preload and mapped into it when given. It is

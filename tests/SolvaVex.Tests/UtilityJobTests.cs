@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -19,7 +18,7 @@ namespace SolvaVex.Tests
 
         public UtilityJobTests() => StandInMachine.Reset();
 
-        private static void Run(params string[] args) => Assert.Equal(0, Program.Main(args));
+        private static string Run(params string[] args) => StandInMachine.RunUtility(args);
 
         [Fact]
         public void EnableInstallsTheAgentWithIIS()
@@ -90,20 +89,10 @@ namespace SolvaVex.Tests
         public void DynatraceIsSetUpAndRemoved()
         {
             StandInMachine.InstallDynatrace();
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                Run("enable", "-t", "T1", "--app-list", "a.exe;b.dll");
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            var output = Run("enable", "-t", "T1", "--app-list", "a.exe;b.dll");
 
-            Assert.Contains("DT_TENANTTOKEN", output.ToString());
-            Assert.DoesNotContain("secret-tenant-token", output.ToString());
+            Assert.Contains("DT_TENANTTOKEN", output);
+            Assert.DoesNotContain("secret-tenant-token", output);
 
             var blacklist = Registry.LocalMachine.OpenSubKey(RegistryPaths.DYNATRACE_BLACKLIST);
             Assert.Equal("BLACKLISTED", blacklist.GetValue("a.exe"));
