@@ -198,7 +198,7 @@ namespace SolvaVex.Configuration.Utility
                                           $"token {(diagnostic.IsAgentTokenFound ? "found" : "not found")}, " +
                                           $"server address {(diagnostic.IsAgentServerAddressFound ? diagnostic.AgentServerAddress : "not found")}, " +
                                           $"{(diagnostic.IsOk ? "OK" : "not OK")}");
-                        var variables = diagnostic.GetSolvaVexEnvironemntVariables();
+                        var variables = diagnostic.GetSolvaVexEnvironmentVariables();
                         foreach (string key in variables.Keys)
                         {
                             Console.WriteLine($"      {key}={variables[key]}");
@@ -223,7 +223,7 @@ namespace SolvaVex.Configuration.Utility
                     Console.WriteLine($"{name} {profilerType}: no profiler");
                     continue;
                 }
-                var match = client.IsConfgiurationMatch(configuration) ? "the agent's configuration" : "not the agent's configuration";
+                var match = client.IsConfigurationMatch(configuration) ? "the agent's configuration" : "not the agent's configuration";
                 Console.WriteLine($"{name} {profilerType}: {configuration.ProfilerId} {configuration.ProfilerPath64}, {match}");
                 var profilers = client.GetProfilersList(profilerType);
                 if (profilers != null)

@@ -93,11 +93,11 @@ namespace SolvaVex.Tests
             var muxManager = new MultiplexerManager(logger, Options.Create(new MultiplexerOptions { KnownProfilersDictionary = new Dictionary<string, string>() }));
             var client = new RegistryClient(logger, Options.Create(options), muxManager, RegistryPaths.W3SVC);
 
-            Assert.True(client.IsConfgiurationMatch(Configuration(ProfilerType.Cor, "{a}", @"c:\X86\A.DLL", @"C:\x64\a.dll")));
-            Assert.True(client.IsConfgiurationMatch(Configuration(ProfilerType.CoreClr, "{M}", @"C:\x86\m.dll", @"C:\x64\m.dll")));
-            Assert.False(client.IsConfgiurationMatch(Configuration(ProfilerType.CoreClr, "{A}", @"C:\x86\a.dll", @"C:\x64\a.dll")));
-            Assert.False(client.IsConfgiurationMatch(Configuration(ProfilerType.Cor, "{A}", @"C:\x86\a.dll", @"C:\other\a.dll")));
-            Assert.False(client.IsConfgiurationMatch(Configuration(ProfilerType.Cor, "{A}", null, @"C:\x64\a.dll")));
+            Assert.True(client.IsConfigurationMatch(Configuration(ProfilerType.Cor, "{a}", @"c:\X86\A.DLL", @"C:\x64\a.dll")));
+            Assert.True(client.IsConfigurationMatch(Configuration(ProfilerType.CoreClr, "{M}", @"C:\x86\m.dll", @"C:\x64\m.dll")));
+            Assert.False(client.IsConfigurationMatch(Configuration(ProfilerType.CoreClr, "{A}", @"C:\x86\a.dll", @"C:\x64\a.dll")));
+            Assert.False(client.IsConfigurationMatch(Configuration(ProfilerType.Cor, "{A}", @"C:\x86\a.dll", @"C:\other\a.dll")));
+            Assert.False(client.IsConfigurationMatch(Configuration(ProfilerType.Cor, "{A}", null, @"C:\x64\a.dll")));
         }
 
         [Fact]
@@ -107,7 +107,7 @@ namespace SolvaVex.Tests
             var diagnostic = new ProcessManager.ProcessDiagnostic
             {
                 Configuration = new ApplicationConfiguration { AgentToken = "own" },
-                EnvironemntVariables = variables,
+                EnvironmentVariables = variables,
                 AgentModule = new ProcessManager.Module("a.dll", "/a.dll", IntPtr.Zero, 0),
             };
             Assert.Equal("own", diagnostic.AgentToken);

@@ -215,7 +215,7 @@ namespace SolvaVex.Configuration.Utility.Client
         /// True only when a configured entry has the same type and ID and both DLL paths match. All
         /// comparisons ignore case, and a null ProfilerPath32 on a candidate throws.
         /// </summary>
-        public bool IsConfgiurationMatch(ProfilerConfiguration configuration)
+        public bool IsConfigurationMatch(ProfilerConfiguration configuration)
         {
             Logger.LogStart();
             var result = false;

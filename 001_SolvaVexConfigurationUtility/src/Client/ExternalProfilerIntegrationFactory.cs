@@ -38,16 +38,16 @@ namespace SolvaVex.Configuration.Utility.Client
         /// </summary>
         public ProfilerConfiguration TryGetExternalProfilerIntegration(ProfilerType profilerType, (string service, string appName)[] appList)
         {
-            var ip = TryGetExternalProfilerIntegraiton(profilerType);
-            if (ip == null)
+            var integration = TryGetExternalProfilerIntegration(profilerType);
+            if (integration == null)
                 return null;
 
             _logger.Information("External profiler was detected. Setting up multiplexor to work with it.");
-            ip.PerformAdditionalSetupSteps(appList);
-            return ip.GetProfilerConfiguration(profilerType);
+            integration.PerformAdditionalSetupSteps(appList);
+            return integration.GetProfilerConfiguration(profilerType);
         }
 
-        private IExternalProfilerIntegration TryGetExternalProfilerIntegraiton(ProfilerType profilerType)
+        private IExternalProfilerIntegration TryGetExternalProfilerIntegration(ProfilerType profilerType)
             => _externalProfilerIntegration.FirstOrDefault(externalProfiler => externalProfiler.IsProfilerInstalled(profilerType));
 
         /// <summary>

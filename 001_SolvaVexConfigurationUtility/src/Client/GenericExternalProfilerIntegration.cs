@@ -13,7 +13,7 @@ namespace SolvaVex.Configuration.Utility.Client
     {
         private readonly MultiplexerManager _muxManager;
 
-        public GenericExternalProfilerIntegration(ILogger manager, MultiplexerManager muxManager)
+        public GenericExternalProfilerIntegration(ILogger logger, MultiplexerManager muxManager)
         {
             this._muxManager = muxManager;
         }

@@ -115,7 +115,7 @@ namespace SolvaVex.Configuration.Utility.Client
             }
 
             // Missing values come back as null; RevertRejitCallOrder is not read back here.
-            keyValues.TryGetValue(keys.EnableProfiling, out var enableProfilig);
+            keyValues.TryGetValue(keys.EnableProfiling, out var enableProfiling);
             keyValues.TryGetValue(keys.ProfilerPath, out var profilerPath);
             keyValues.TryGetValue(keys.ProfilerPath32, out var profilerPath32);
             keyValues.TryGetValue(keys.ProfilerPath64, out var profilerPath64);
@@ -123,7 +123,7 @@ namespace SolvaVex.Configuration.Utility.Client
             return new ProfilerConfiguration(profilerType)
             {
                 ProfilerId = profilerId,
-                EnableProfiling = enableProfilig,
+                EnableProfiling = enableProfiling,
                 ProfilerPath = profilerPath,
                 ProfilerPath32 = profilerPath32,
                 ProfilerPath64 = profilerPath64

@@ -123,7 +123,7 @@ namespace SolvaVex.Configuration.Utility.Manager
             dic.Remove(key);
             // The file is deleted once the last entry goes, so an empty file never remains.
             if (dic.Any())
-                // Update file as the dictionqry is still has elements
+                // Update file as the dictionary still has elements
                 File.WriteAllText(path, JsonConvert.SerializeObject(dic));
             else
                 // Remove file as the dictionary is empty

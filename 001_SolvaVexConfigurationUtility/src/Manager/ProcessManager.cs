@@ -63,17 +63,17 @@ namespace SolvaVex.Configuration.Utility.Manager
             public Process Process { get; set; }
             public List<Module> Modules { get; set; }
             public ApplicationConfiguration Configuration { get; set; }
-            public StringDictionary EnvironemntVariables { get; set; }
+            public StringDictionary EnvironmentVariables { get; set; }
             /// <summary>
             /// Reads machine-level values for the SolvaVex_ keys found in the process's variables,
             /// not the process's own values. The token and server address are excluded.
             /// </summary>
-            public StringDictionary GetSolvaVexEnvironemntVariables()
+            public StringDictionary GetSolvaVexEnvironmentVariables()
             {
                 var dic = new StringDictionary();
 
                 // The prefix match and the two exclusions ignore case, as Windows's variable names do.
-                foreach (var key in EnvironemntVariables.Keys.Cast<string>()
+                foreach (var key in EnvironmentVariables.Keys.Cast<string>()
                                             .Where(key => key.ToLower().Contains("solvavex_"))
                                             .Where(key => !string.Equals(key, "SolvaVex_Agent_Token", StringComparison.OrdinalIgnoreCase))
                                             .Where(key => !string.Equals(key, "SolvaVex_Agent_ServerAddress", StringComparison.OrdinalIgnoreCase)))
@@ -97,11 +97,11 @@ namespace SolvaVex.Configuration.Utility.Manager
             public string AgentToken =>
                 !string.IsNullOrEmpty(Configuration.AgentToken) ? 
                 Configuration.AgentToken :
-                EnvironemntVariables["SolvaVex_Agent_Token"];
+                EnvironmentVariables["SolvaVex_Agent_Token"];
 
             public bool IsAgentTokenFound => !string.IsNullOrEmpty(AgentToken);
 
-            public string AgentServerAddress => EnvironemntVariables["SolvaVex_Agent_ServerAddress"];
+            public string AgentServerAddress => EnvironmentVariables["SolvaVex_Agent_ServerAddress"];
 
             public bool IsAgentServerAddressFound => !string.IsNullOrEmpty(AgentServerAddress);
 
@@ -209,7 +209,7 @@ namespace SolvaVex.Configuration.Utility.Manager
                 Process = process,
                 Configuration = configuration,
 
-                EnvironemntVariables = process.StartInfo.EnvironmentVariables,
+                EnvironmentVariables = process.StartInfo.EnvironmentVariables,
                 Modules = modules,
                 AgentModule = FindProfilerModuleInProcess(modules)
             };
