@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Microsoft.Win32;
 using SolvaVex.Configuration.Utility.Configuration;
+using SolvaVex.Configuration.Utility.Options;
 using Serilog;
 
 namespace SolvaVex.Configuration.Utility.Client
@@ -36,19 +37,19 @@ namespace SolvaVex.Configuration.Utility.Client
         /// </summary>
         public bool IsProfilerInstalled(ProfilerType profilerType)
         {
-            return !string.IsNullOrEmpty(RegistryHelper.TryGetRegistryValue(RegistryView.Default, "SOFTWARE\\Dynatrace\\OneAgent\\ProcessAgent\\dotNetAgent_x64", string.Empty));
+            return !string.IsNullOrEmpty(RegistryHelper.TryGetRegistryValue(RegistryView.Default, RegistryPaths.DYNATRACE_PROFILER_64, string.Empty));
         }
 
         public ProfilerConfiguration GetProfilerConfiguration(ProfilerType profilerType)
         {
             return new ProfilerConfiguration(profilerType)
             {
-                ProfilerName = "DYNATRACE",
+                ProfilerName = ProfilerNamesConsts.Dynatrace,
                 ProfilerId = "{B7038F67-52FC-4DA2-AB02-969B3C1EDA03}",
                 EnableProfiling = "1",
-                ProfilerPath = RegistryHelper.TryGetRegistryValue(RegistryView.Default, "SOFTWARE\\Dynatrace\\OneAgent\\ProcessAgent\\dotNetAgent_x86", string.Empty),
-                ProfilerPath32 = RegistryHelper.TryGetRegistryValue(RegistryView.Default, "SOFTWARE\\Dynatrace\\OneAgent\\ProcessAgent\\dotNetAgent_x86", string.Empty),
-                ProfilerPath64 = RegistryHelper.TryGetRegistryValue(RegistryView.Default, "SOFTWARE\\Dynatrace\\OneAgent\\ProcessAgent\\dotNetAgent_x64", string.Empty),
+                ProfilerPath = RegistryHelper.TryGetRegistryValue(RegistryView.Default, RegistryPaths.DYNATRACE_PROFILER_32, string.Empty),
+                ProfilerPath32 = RegistryHelper.TryGetRegistryValue(RegistryView.Default, RegistryPaths.DYNATRACE_PROFILER_32, string.Empty),
+                ProfilerPath64 = RegistryHelper.TryGetRegistryValue(RegistryView.Default, RegistryPaths.DYNATRACE_PROFILER_64, string.Empty),
             };
         }
 
@@ -58,7 +59,7 @@ namespace SolvaVex.Configuration.Utility.Client
         /// </summary>
         private static void AddToDynaTraceBlacklist(string app)
         {
-            RegistryHelper.SetRegistryVariable("SYSTEM\\CurrentControlSet\\Services\\oneagentmon\\Parameters\\AppSettings", app, "BLACKLISTED");
+            RegistryHelper.SetRegistryVariable(RegistryPaths.DYNATRACE_BLACKLIST, app, "BLACKLISTED");
         }
 
         public void PerformAdditionalSetupSteps((string service, string appName)[] appList)
@@ -79,12 +80,12 @@ namespace SolvaVex.Configuration.Utility.Client
         public void PerformAdditionalRemovalSteps(string[] appList)
         {
             foreach (var app in appList)
-                RegistryHelper.SetRegistryVariable("SYSTEM\\CurrentControlSet\\Services\\oneagentmon\\Parameters\\AppSettings", app, null);
+                RegistryHelper.SetRegistryVariable(RegistryPaths.DYNATRACE_BLACKLIST, app, null);
         }
 
         public bool SupportsProfiler(string profilerName)
         {
-            return profilerName == "DYNATRACE";
+            return profilerName == ProfilerNamesConsts.Dynatrace;
         }
 
         public bool ShouldRestoreEnvironmentVariablesOnUninstall

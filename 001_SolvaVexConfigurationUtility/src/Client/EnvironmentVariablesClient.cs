@@ -27,10 +27,10 @@ namespace SolvaVex.Configuration.Utility.Client
         public void SetGlobalVariables()
         {
             Logger.LogStart();
-            Environment.SetEnvironmentVariable("COR_PROFILER_HOME", ProfilerOptions.CorProfilerHome, EnvironmentVariableTarget.Machine);
-            Environment.SetEnvironmentVariable("CORECLR_PROFILER_HOME", ProfilerOptions.CoreClrProfilerHome, EnvironmentVariableTarget.Machine);
-            Environment.SetEnvironmentVariable("SolvaVex_Agent_Token", ProfilerOptions.SolvaVexAgentToken, EnvironmentVariableTarget.Machine);
-            Environment.SetEnvironmentVariable("SolvaVex_Agent_ServerAddress", ProfilerOptions.SolvaVexAgentServerAddress, EnvironmentVariableTarget.Machine);
+            Environment.SetEnvironmentVariable(CorProfilerHome, ProfilerOptions.CorProfilerHome, EnvironmentVariableTarget.Machine);
+            Environment.SetEnvironmentVariable(CoreClrProfilerHome, ProfilerOptions.CoreClrProfilerHome, EnvironmentVariableTarget.Machine);
+            Environment.SetEnvironmentVariable(SolvaVexAgentToken, ProfilerOptions.SolvaVexAgentToken, EnvironmentVariableTarget.Machine);
+            Environment.SetEnvironmentVariable(SolvaVexAgentServerAddress, ProfilerOptions.SolvaVexAgentServerAddress, EnvironmentVariableTarget.Machine);
             Logger.LogEnd();
         }
 
@@ -41,9 +41,9 @@ namespace SolvaVex.Configuration.Utility.Client
         public void RemoveGlobalVariables()
         {
             Logger.LogStart();
-            Environment.SetEnvironmentVariable("COR_PROFILER_HOME", null, EnvironmentVariableTarget.Machine);
-            Environment.SetEnvironmentVariable("CORECLR_PROFILER_HOME", null, EnvironmentVariableTarget.Machine);
-            Environment.SetEnvironmentVariable("SolvaVex_Agent_ServerAddress", null, EnvironmentVariableTarget.Machine);
+            Environment.SetEnvironmentVariable(CorProfilerHome, null, EnvironmentVariableTarget.Machine);
+            Environment.SetEnvironmentVariable(CoreClrProfilerHome, null, EnvironmentVariableTarget.Machine);
+            Environment.SetEnvironmentVariable(SolvaVexAgentServerAddress, null, EnvironmentVariableTarget.Machine);
             Logger.LogEnd();
         }
 

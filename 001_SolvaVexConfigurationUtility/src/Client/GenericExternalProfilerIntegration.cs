@@ -1,6 +1,7 @@
 using System;
 using SolvaVex.Configuration.Utility.Configuration;
 using SolvaVex.Configuration.Utility.Manager;
+using SolvaVex.Configuration.Utility.Options;
 using Serilog;
 
 namespace SolvaVex.Configuration.Utility.Client
@@ -66,7 +67,7 @@ namespace SolvaVex.Configuration.Utility.Client
         public bool SupportsProfiler(string profilerName)
         {
             // dynatrace handles it on its own
-            return profilerName != "DYNATRACE";
+            return profilerName != ProfilerNamesConsts.Dynatrace;
         }
 
         public bool ShouldRestoreEnvironmentVariablesOnUninstall

@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Win32;
 using Serilog;
+using SolvaVex.Configuration.Utility.Configuration;
 
 namespace SolvaVex.Configuration.Utility.Manager
 {
@@ -69,7 +70,7 @@ namespace SolvaVex.Configuration.Utility.Manager
             {
                 if (_rootKey == null)
                 {
-                    var root = RegistryHelper.GetRegistryKey(@"SOFTWARE\Microsoft\Windows\Windows Error Reporting");
+                    var root = RegistryHelper.GetRegistryKey(RegistryPaths.WER);
                     if (root == null)
                     {
                         throw new Exception(@"Failed to find WER root key SOFTWARE\Microsoft\Windows\Windows Error Reporting in registery. WER is not available");

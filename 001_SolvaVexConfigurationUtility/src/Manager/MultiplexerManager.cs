@@ -36,7 +36,7 @@ namespace SolvaVex.Configuration.Utility.Manager
             configuration.ProfilerPriority = "1.0";
 
             // Matches the name exactly; any other name, including UNKNOWN, gets "0".
-            configuration.RevertRejitCallOrder = knownProfilerName.Equals("NEWRELIC") ? "1" : "0";
+            configuration.RevertRejitCallOrder = knownProfilerName.Equals(ProfilerNamesConsts.NewRelic) ? "1" : "0";
 
             // Get the profiler path from Registry if it is not in the configuration
             if (configuration.ProfilerPath == null && configuration.ProfilerPath32 == null && configuration.ProfilerPath64 == null)
@@ -44,7 +44,7 @@ namespace SolvaVex.Configuration.Utility.Manager
                 // Builds the COM server key for the CLSID. For example, "{X}" gives
                 // SOFTWARE\Classes\CLSID\{X}\InprocServer32. The 32-bit and 64-bit registry views
                 // are queried separately.
-                var regpath = @"SOFTWARE\Classes\CLSID\[CLSID]\InprocServer32".Replace("[CLSID]", configuration.ProfilerId);
+                var regpath = RegistryPaths.CLSID.Replace("[CLSID]", configuration.ProfilerId);
 
                 configuration.ProfilerPath32 = RegistryHelper.TryGetRegistryValue(RegistryView.Registry32, regpath, "");
                 configuration.ProfilerPath64 = RegistryHelper.TryGetRegistryValue(RegistryView.Registry64, regpath, "");

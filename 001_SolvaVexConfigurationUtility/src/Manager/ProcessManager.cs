@@ -75,8 +75,8 @@ namespace SolvaVex.Configuration.Utility.Manager
                 // The prefix match and the two exclusions ignore case, as Windows's variable names do.
                 foreach (var key in EnvironmentVariables.Keys.Cast<string>()
                                             .Where(key => key.ToLower().Contains("solvavex_"))
-                                            .Where(key => !string.Equals(key, "SolvaVex_Agent_Token", StringComparison.OrdinalIgnoreCase))
-                                            .Where(key => !string.Equals(key, "SolvaVex_Agent_ServerAddress", StringComparison.OrdinalIgnoreCase)))
+                                            .Where(key => !string.Equals(key, ProfilerKeyConstants.SolvaVexAgentToken, StringComparison.OrdinalIgnoreCase))
+                                            .Where(key => !string.Equals(key, ProfilerKeyConstants.SolvaVexAgentServerAddress, StringComparison.OrdinalIgnoreCase)))
                 {
                     var value = Environment.GetEnvironmentVariable(key, EnvironmentVariableTarget.Machine);
                     if (!string.IsNullOrEmpty(value))
@@ -97,11 +97,11 @@ namespace SolvaVex.Configuration.Utility.Manager
             public string AgentToken =>
                 !string.IsNullOrEmpty(Configuration.AgentToken) ? 
                 Configuration.AgentToken :
-                EnvironmentVariables["SolvaVex_Agent_Token"];
+                EnvironmentVariables[ProfilerKeyConstants.SolvaVexAgentToken];
 
             public bool IsAgentTokenFound => !string.IsNullOrEmpty(AgentToken);
 
-            public string AgentServerAddress => EnvironmentVariables["SolvaVex_Agent_ServerAddress"];
+            public string AgentServerAddress => EnvironmentVariables[ProfilerKeyConstants.SolvaVexAgentServerAddress];
 
             public bool IsAgentServerAddressFound => !string.IsNullOrEmpty(AgentServerAddress);
 
