@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -101,9 +100,8 @@ namespace SolvaVex.IIS.HttpModule
         }
 
         private static void PrepareTimeline(
-            object segment, bool shouldGetBody, object httpCtx)
+            object segment, bool shouldGetBody, HttpContext httpContext)
         {
-            var httpContext = (HttpContext) httpCtx;
             var path = httpContext.Request.Path;
             var headers = new Dictionary<string, string>();
             foreach (string key in httpContext.Request.Headers.AllKeys)
@@ -189,7 +187,6 @@ namespace SolvaVex.IIS.HttpModule
 
             var bridgeClass = _solvaVexManagedAssembly.GetType(
                 "SkyApm.ClrProfiler.Trace.SolvaVex.HttpModuleBridge");
-            var debugging = Debugger.IsAttached;
             if (bridgeClass == null)
             {
                 return null;
@@ -198,7 +195,6 @@ namespace SolvaVex.IIS.HttpModule
             // Lookup is by name alone; a missing method makes methodInfo null and the Invoke call
             // throws, which only CallBridgeSafe and the callers' own catch blocks absorb.
             var methodInfo = bridgeClass.GetMethod(method);
-            debugging = Debugger.IsAttached;
             return methodInfo.Invoke(
                 null,
                 BindingFlags.InvokeMethod | BindingFlags.Static,

@@ -70,9 +70,9 @@ namespace SolvaVex.IIS.HttpModule
         {
             try
             {
-                var techAssembly = AppDomain.CurrentDomain.GetAssemblies().Any(
+                var isTechLoaded = AppDomain.CurrentDomain.GetAssemblies().Any(
                     a => a.FullName.StartsWith(assemblyName));
-                if (!techAssembly)
+                if (!isTechLoaded)
                 {
                     return;
                 }
