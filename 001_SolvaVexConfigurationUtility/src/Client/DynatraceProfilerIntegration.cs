@@ -124,10 +124,10 @@ namespace SolvaVex.Configuration.Utility.Client
 
                 var key = lineParts[0];
 
-                var sanitizedValue = lineParts[1];
+                var value = lineParts[1];
 
                 if (ConfigurationValueToEnvVars.TryGetValue(key, out var environmentVariableName))
-                    dic[environmentVariableName] = sanitizedValue;
+                    dic[environmentVariableName] = value;
             }
 
             // activate the profiler

@@ -13,7 +13,7 @@ namespace SolvaVex.Configuration.Utility.Client
     public class ExternalProfilerIntegrationFactory
     {
         private readonly ILogger _logger;
-        private readonly IEnumerable<IExternalProfilerIntegration> _externalProfilerIntegration;
+        private readonly IEnumerable<IExternalProfilerIntegration> _externalProfilerIntegrations;
 
         /// <summary>
         /// Returns a list of classes which decide support and pre/post hooks for described external dot net profilers
@@ -24,7 +24,7 @@ namespace SolvaVex.Configuration.Utility.Client
             _logger = logger;
             // Order matters: detection takes the first integration that reports itself installed,
             // so the generic one is asked before the Dynatrace one.
-            _externalProfilerIntegration = new IExternalProfilerIntegration[]
+            _externalProfilerIntegrations = new IExternalProfilerIntegration[]
             {
                 new GenericExternalProfilerIntegration(logger, multiplexerManager),
                 new DynatraceProfilerIntegration(logger),
@@ -48,13 +48,13 @@ namespace SolvaVex.Configuration.Utility.Client
         }
 
         private IExternalProfilerIntegration TryGetExternalProfilerIntegration(ProfilerType profilerType)
-            => _externalProfilerIntegration.FirstOrDefault(externalProfiler => externalProfiler.IsProfilerInstalled(profilerType));
+            => _externalProfilerIntegrations.FirstOrDefault(externalProfiler => externalProfiler.IsProfilerInstalled(profilerType));
 
         /// <summary>
         /// Throws unless exactly one integration claims the name. The generic one claims every name
         /// except DYNATRACE, so a null name resolves to it.
         /// </summary>
         public IExternalProfilerIntegration GetExternalProfilerIntegration(string profilerName) =>
-            _externalProfilerIntegration.Single(integ => integ.SupportsProfiler(profilerName));
+            _externalProfilerIntegrations.Single(integ => integ.SupportsProfiler(profilerName));
     }
 }

@@ -101,9 +101,7 @@ namespace SolvaVex.Configuration.Utility.Manager
         {
             appName = FixAppNameForDotnetCore(appName);
             var registryKey = RootKey.OpenSubKey(appName, true);
-            // Non-short-circuit &, but both operands are plain values so the result is the same as
-            // &&.
-            if (registryKey == null & createIfNeeded)
+            if (registryKey == null && createIfNeeded)
             {
                 registryKey = RootKey.CreateSubKey(appName, true);
             }

@@ -159,8 +159,7 @@ namespace SolvaVex.Configuration.Utility.Manager
                 var fileName = modulePath.ToString();
                 var moduleName = Path.GetFileName(fileName);
                 
-                var moduleInfo = new Native.ModuleInformation();
-                Native.GetModuleInformation(process.Handle, moduleHandles[i], out moduleInfo, (uint)(Marshal.SizeOf(typeof(IntPtr)) * (moduleHandles.Length)));
+                Native.GetModuleInformation(process.Handle, moduleHandles[i], out var moduleInfo, (uint)(Marshal.SizeOf(typeof(IntPtr)) * (moduleHandles.Length)));
 
                 var module = new Module(moduleName, fileName, moduleInfo.lpBaseOfDll, moduleInfo.SizeOfImage);
                 
